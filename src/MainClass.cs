@@ -367,9 +367,9 @@ namespace MPSkinFlipper
 					}
 					try
 					{
-						// refdir either ends with a backslash or is empty. When it is empty, the
-						// media folder is looked up relative to the working directory.
-						Image img = new Bitmap(filenamepath + MEDIA_FOLDER + "\\" + imageFileName);
+						// refdir either ends with the directory separator or is empty. When it is empty,
+						// the media folder is looked up relative to the working directory.
+						Image img = new Bitmap(filenamepath + MEDIA_FOLDER + Path.DirectorySeparatorChar + imageFileName);
 						nodeWidth = img.Width;
 						log("I", "image width: " + nodeWidth.ToString());
 					}
@@ -440,10 +440,10 @@ namespace MPSkinFlipper
 				log("E", "Cannot open " + filename);
 				return;
 			}
-			// refdir keeps the trailing backslash so that file names can be appended directly. A
-			// path with no backslash gives "", and references.xml is then read from the working
-			// directory.
-			int refpos = filename.LastIndexOf("\\");
+			// refdir keeps the trailing directory separator so that file names can be appended
+			// directly. A path with no directory separator gives "", and references.xml is then
+			// read from the working directory.
+			int refpos = filename.LastIndexOf(Path.DirectorySeparatorChar);
 			if (refpos >= 0)
 				refdir = filename.Substring(0, refpos+1 );
 			try
