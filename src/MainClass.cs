@@ -360,7 +360,7 @@ namespace MPSkinFlipper
 				catch (Exception)
 				{
 					log("I", "width tag wasn't found, searching for image file.");
-					string imageFileName = xmlnode.SelectSingleNode(IMAGE_FILE_TAG).FirstChild.Value;
+					string imageFileName = xmlnode.SelectSingleNode(IMAGE_FILE_TAG)?.FirstChild?.Value ?? "";
 					if (imageFileName.StartsWith(DEFINE_CHAR))
 					{
 						imageFileName = GetDefinedValue(xmldoc, imageFileName);
@@ -371,6 +371,7 @@ namespace MPSkinFlipper
 						// the media folder is looked up relative to the working directory.
 						Image img = new Bitmap(filenamepath + MEDIA_FOLDER + Path.DirectorySeparatorChar + imageFileName);
 						nodeWidth = img.Width;
+						img.Dispose();
 						log("I", "image width: " + nodeWidth.ToString());
 					}
 					catch (Exception)

@@ -166,12 +166,14 @@ namespace MPSkinFlipper.Tests
 			string filename = Skin(SkinDir("skin"), "Home.xml",
 				Control("center", "label", "<posX>100</posX><align>center</align>") +
 				Control("noposx", "label", "<align>left</align>") +
-				Control("missing", "image", "<posX>10</posX><texture>missing.png</texture>"));
+				Control("missing", "image", "<posX>10</posX><texture>missing.png</texture>") +
+				Control("notexture", "image", "<posX>10</posX>"));
 			Run("W", filename);
 			Assert.Equal("center", Value(filename, "center", "align"));
 			Assert.Equal("620", Value(filename, "center", "posX"));
 			Assert.Equal("left", Value(filename, "noposx", "align"));
 			Assert.Equal("10", Value(filename, "missing", "posX"));
+			Assert.Equal("10", Value(filename, "notexture", "posX"));
 		}
 	}
 }
