@@ -279,7 +279,7 @@ namespace MPSkinFlipper
 				{
 					log("W", "label \"" + nodeDesc + "\" without alignment. adding default (left)");
 					
-					XmlElement alignElement = xmldoc.CreateElement(ALIGN_TAG);
+					XmlNode alignElement = xmlnode.SelectSingleNode(ALIGN_TAG) ?? xmldoc.CreateElement(ALIGN_TAG);
 					align = ALIGN_LEFT;
 					XmlText alignNode = xmldoc.CreateTextNode(align);
 					alignElement.AppendChild(alignNode);
@@ -317,7 +317,7 @@ namespace MPSkinFlipper
 				catch (Exception)
 				{
 					log("W", "control \"" + nodeDesc + "\" without alignment. adding default (left)");
-					XmlElement alignElement = xmldoc.CreateElement(TEXT_ALIGN_TAG);
+					XmlNode alignElement = xmlnode.SelectSingleNode(TEXT_ALIGN_TAG) ?? xmldoc.CreateElement(TEXT_ALIGN_TAG);
 					align = ALIGN_LEFT;
 					XmlText alignNode = xmldoc.CreateTextNode(align);
 					alignElement.AppendChild(alignNode);

@@ -91,6 +91,8 @@ namespace MPSkinFlipper.Tests
 				Control("label", "label", "<posX>100</posX>") +
 				Control("fade", "fadelabel", "<posX>50</posX><align>right</align>") +
 				Control("button", "button", "<posX>100</posX><textalign>left</textalign>") +
+				Control("emptyalign", "label", "<posX>100</posX><align/>") +
+				Control("emptytextalign", "button", "<posX>100</posX><textalign></textalign>") +
 				Control("logo", "image", "<posX>10</posX><texture>#logo</texture>") +
 				"<control><description>group</description><type>group</type><posX>20</posX>" +
 				Control("child", "button", "<posX>30</posX><width>200</width>") +
@@ -103,6 +105,8 @@ namespace MPSkinFlipper.Tests
 			Assert.Equal("670", Value(filename, "fade", "posX"));
 			Assert.Equal("right", Value(filename, "button", "textalign"));
 			Assert.Equal("490", Value(filename, "button", "posX"));
+			Assert.Equal("right", Value(filename, "emptyalign", "align"));
+			Assert.Equal("right", Value(filename, "emptytextalign", "textalign"));
 			Assert.Equal("646", Value(filename, "logo", "posX"));
 			Assert.Equal("490", Value(filename, "child", "posX"));
 			Assert.Equal("680", Value(filename, "childlabel", "posX"));
