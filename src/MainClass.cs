@@ -283,7 +283,7 @@ namespace MPSkinFlipper
 					align = ALIGN_LEFT;
 					XmlText alignNode = xmldoc.CreateTextNode(align);
 					alignElement.AppendChild(alignNode);
-					// The new element is added before the swap, so the lookup below finds it and a
+					// The new or empty element is filled before the swap, so the lookup below finds it and a
 					// label with no alignment ends up "right".
 					xmlnode.AppendChild(alignElement);
 				}
