@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Drawing;
 using System.Xml;
-using Console = System.Console;
 namespace MPSkinFlipper
 {
 	/// <summary>
