@@ -187,7 +187,7 @@ namespace MPSkinFlipper
 		/// rewrites posX using the screen width. Groups and facades recurse into their direct
 		/// children first.
 		/// </summary>
-		public static void flipnode(XmlDocument xmldoc, XmlNode xmlnode, string filenamepath, int width, XmlDocument xmldefaultdoc)
+		public static void flipnode(XmlDocument xmldoc, XmlNode xmlnode, string refdir, int screenwidth, XmlDocument xmldefaultdoc)
 		{
 			int Id = -1;
 			string nodeType = "";
@@ -230,7 +230,7 @@ namespace MPSkinFlipper
 					{
 						// Each child is flipped before its width is read. The group's width is the
 						// widest child, taken from its own width, the reference default, or 0.
-						flipnode(xmldoc, curnode, filenamepath, width, xmldefaultdoc);
+						flipnode(xmldoc, curnode, refdir, screenwidth, xmldefaultdoc);
 						try
 						{
 							W = int.Parse(curnode.SelectSingleNode(WIDTH_TAG).FirstChild.Value);
@@ -368,7 +368,7 @@ namespace MPSkinFlipper
 					{
 						// refdir either ends with the directory separator or is empty. When it is empty,
 						// the media folder is looked up relative to the working directory.
-						Image img = new Bitmap(filenamepath + MEDIA_FOLDER + Path.DirectorySeparatorChar + imageFileName);
+						Image img = new Bitmap(refdir + MEDIA_FOLDER + Path.DirectorySeparatorChar + imageFileName);
 						nodeWidth = img.Width;
 						img.Dispose();
 						log("I", "image width: " + nodeWidth.ToString());
@@ -412,8 +412,8 @@ namespace MPSkinFlipper
 				}				
 			}
 			// Mirrors the control across the screen, so its right edge lands where its left edge
-			// was. For example, width 720, posX 100 and nodeWidth 200 give 720 - 200 - 100 = 420.
-			int toposx = width - nodeWidth - posX;
+			// was. For example, screenwidth 720, posX 100 and nodeWidth 200 give 720 - 200 - 100 = 420.
+			int toposx = screenwidth - nodeWidth - posX;
 			log("I", "node \"" + nodeDesc + "\" x pos was changed from " + posX + " to " + toposx);
 			xmlnode.SelectSingleNode(POSX_TAG).FirstChild.Value = toposx.ToString();
 		}
