@@ -25,7 +25,7 @@ namespace MPSkinFlipper
 		public static string FADE_LABEL = "fadelabel";
 		public static string SCROLL_TEXT = "textboxscrollup";
 		public static string TEXTBOX = "textbox";
-		public static string UPDOWBUTTON = "updownbutton";
+		public static string UPDOWN_BUTTON = "updownbutton";
 		public static string BUTTON = "button";
 		public static string TOGGLE_BUTTON = "togglebutton";
 		public static string SORT_BUTTON = "sortbutton";
@@ -303,7 +303,7 @@ namespace MPSkinFlipper
 			else if ( (nodeType == TEXTBOX) ||
 			          (nodeType == SCROLL_TEXT) ||
 			          (nodeType == BUTTON) ||
-			          (nodeType == UPDOWBUTTON) ||
+			          (nodeType == UPDOWN_BUTTON) ||
 			          (nodeType == TOGGLE_BUTTON) ||
 			          (nodeType == SORT_BUTTON) ||
 			          (nodeType == LIST_CONTROL) )
