@@ -224,7 +224,7 @@ namespace MPSkinFlipper
 				}
 				else
 				{
-					int W;
+					int childWidth;
 					log("I", "Group/Facade has " + xmlnodes.Count.ToString() + " control elements.");
 					foreach (XmlNode curnode in xmlnodes)
 					{
@@ -233,22 +233,22 @@ namespace MPSkinFlipper
 						flipnode(xmldoc, curnode, refdir, screenwidth, xmldefaultdoc);
 						try
 						{
-							W = int.Parse(curnode.SelectSingleNode(WIDTH_TAG).FirstChild.Value);
+							childWidth = int.Parse(curnode.SelectSingleNode(WIDTH_TAG).FirstChild.Value);
 						}
 						catch (Exception)
 						{
 							try
 							{
-								W = GetDefaultWidth(xmldefaultdoc, curnode.SelectSingleNode(TYPE_TAG).FirstChild.Value);
+								childWidth = GetDefaultWidth(xmldefaultdoc, curnode.SelectSingleNode(TYPE_TAG).FirstChild.Value);
 							}
 							catch (Exception)
 							{
-								W = 0;
+								childWidth = 0;
 							}
 						}
-						if (W > groupWidth)
+						if (childWidth > groupWidth)
 						{
-							groupWidth = W;
+							groupWidth = childWidth;
 						}
 					}
 				}
